@@ -29,10 +29,11 @@ internal static class Cfg
 
     /// <summary>
     /// Base64 X and Y coordinates of the P-256 public key that checks the manifest signature;
-    /// replacing them makes every existing manifest fail verification.
+    /// replacing them makes every existing manifest fail verification. Portable mode may point them
+    /// elsewhere through EVRETIA_PUBX / EVRETIA_PUBY.
     /// </summary>
-    public const string PubX = "LFJJoaaFXT9dSkuD4y2gYvb3bkDZJx1fevM0F3Pqi04=";
-    public const string PubY = "jYEwb0YcyrfFW4lPDkJDyEdyMDmSJ3fPzMluFF+d9Sg=";
+    public static readonly string PubX = Env("EVRETIA_PUBX", "LFJJoaaFXT9dSkuD4y2gYvb3bkDZJx1fevM0F3Pqi04=");
+    public static readonly string PubY = Env("EVRETIA_PUBY", "jYEwb0YcyrfFW4lPDkJDyEdyMDmSJ3fPzMluFF+d9Sg=");
 
     public const string RegKey = @"Software\EvreTia";
 
