@@ -4,7 +4,7 @@
 //   GET  manifest/v1/current.json + .sig    built from the game folder on each request, signed with
 //   GET  c/<xx>/<hash>, the launcher file   this server's own P-256 key (kept in the --key file)
 // Arguments: --port P --game DIR --data DIR [--version V] [--chunk BYTES] [--keep a,b]
-//            [--game-port P] [--key FILE] [--launcher FILE --launcher-version V]
+//            [--game-port P] [--key FILE] [--launcher FILE --launcher-version V] [--delay MS per chunk]
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -19,7 +19,7 @@ string Arg(string name, string def) => a.TryGetValue(name, out var v) ? v : def;
 
 int port = int.Parse(a["port"]);
 string game = Path.GetFullPath(a["game"]), data = a["data"];
-int chunk = int.Parse(Arg("chunk", "1048576"));
+int chunk = int.Parse(Arg("chunk", "1048576")), delay = int.Parse(Arg("delay", "0"));
 var keep = new HashSet<string>(Arg("keep", "").Split(',', StringSplitOptions.RemoveEmptyEntries));
 var users = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "users.json"))).AsArray();
 var news = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "news.json")));
@@ -115,7 +115,9 @@ string Bearer(HttpListenerRequest r)
                 return (200, new JsonObject());
             case "v1/launcher/ticket":
                 if (token == null) return Fail(401, "login_required");
-                return (200, new JsonObject { ["ticket"] = NewToken(), ["server"] = new JsonObject { ["ip"] = "127.0.0.1", ["port"] = int.Parse(Arg("game-port", "27015")) } });
+                string ticket = NewToken();
+                Console.WriteLine("ticket " + ticket + " for " + sessions[token]);
+                return (200, new JsonObject { ["ticket"] = ticket, ["server"] = new JsonObject { ["ip"] = "127.0.0.1", ["port"] = int.Parse(Arg("game-port", "27015")) } });
         }
         return Fail(404, "not_found");
     }
@@ -126,7 +128,7 @@ string Bearer(HttpListenerRequest r)
         case "manifest/v1/current.json": lock (signLock) { Build(); return (200, manifest); }
         case "manifest/v1/current.sig": lock (signLock) { if (signature == null) Build(); return (200, signature); }
     }
-    if (path.StartsWith("c/") && path.Length > 5 && store.TryGetValue(path.Substring(5), out byte[] c)) return (200, c);
+    if (path.StartsWith("c/") && path.Length > 5 && store.TryGetValue(path.Substring(5), out byte[] c)) { Thread.Sleep(delay); return (200, c); }
     if (store.TryGetValue(path, out byte[] f)) return (200, f);
     return Fail(404, "not_found");
 }
