@@ -5,6 +5,7 @@
 //   GET  c/<xx>/<hash>, the launcher file   this server's own P-256 key (kept in the --key file)
 // Arguments: --port P --game DIR --data DIR [--version V] [--chunk BYTES] [--keep a,b]
 //            [--game-port P] [--key FILE] [--launcher FILE --launcher-version V] [--delay MS per chunk]
+//            [--format N, to serve a manifest format this launcher does not know]
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -61,7 +62,7 @@ void Build()
         }
         files.Add(new JsonObject { ["p"] = p, ["s"] = b.Length, ["k"] = keep.Contains(p) ? 1 : 0, ["c"] = chunks });
     }
-    var doc = new JsonObject { ["format"] = 1, ["version"] = Arg("version", "1.0.0"), ["chunk"] = chunk, ["files"] = files };
+    var doc = new JsonObject { ["format"] = int.Parse(Arg("format", "1")), ["version"] = Arg("version", "1.0.0"), ["chunk"] = chunk, ["files"] = files };
     if (a.TryGetValue("launcher", out string exe))
     {
         byte[] b = File.ReadAllBytes(exe);
