@@ -20,12 +20,6 @@ public class MainFormTests
         return f;
     }
     static string State(MainForm f) { return Stub.Get<object>(f, "state").ToString(); }
-    static string Installed()
-    {
-        string dir = Stub.Temp();
-        new Updater(Manifest.Fetch(), dir, false).Run();
-        return dir;
-    }
 
     [Fact]
     public void BeginShowsServerStatusAndNews()
@@ -60,7 +54,7 @@ public class MainFormTests
     [Fact]
     public void CheckOffersAnUpdateWhenTheGameIsThereButDiffers()
     {
-        string dir = Installed();
+        string dir = Stub.Installed();
         File.WriteAllText(Path.Combine(dir, "Data/b.txt"), "changed");
         using (MainForm f = Open(dir))
             Assert.True(Stub.Until(() => State(f) == "Update"));
@@ -69,7 +63,7 @@ public class MainFormTests
     [Fact]
     public void RepairRefetchesAFileTheCacheCallsGood()
     {
-        string dir = Installed(), pak = Path.Combine(dir, "Data/a.pak");
+        string dir = Stub.Installed(), pak = Path.Combine(dir, "Data/a.pak");
         using (var s = new FileStream(pak, FileMode.Open)) { s.Position = 70000; s.WriteByte(0); s.WriteByte(1); }
         // The cache is told the damaged file is good, as when bytes change behind its back.
         var st = new FileState(dir);
@@ -131,7 +125,7 @@ public class MainFormTests
     [Fact]
     public void PlayNeedsASessionThenStartsTheGameWithTheTicket()
     {
-        string dir = Installed();
+        string dir = Stub.Installed();
         Session.Clear();
         using (MainForm f = Open(dir))
         {

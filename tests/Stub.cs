@@ -68,7 +68,7 @@ public class Stub : IDisposable
 
     public void Dispose() { try { Server.Kill(); } catch { } }
 
-    static void Set(string field, string value)
+    public static void Set(string field, string value)
     {
         typeof(Cfg).GetField(field, BindingFlags.Static | BindingFlags.Public).SetValue(null, value);
     }
@@ -81,6 +81,13 @@ public class Stub : IDisposable
     }
 
     // ---- helpers shared by the tests ----
+    /// <summary>A game folder filled from the published game.</summary>
+    public static string Installed()
+    {
+        string dir = Temp();
+        new Updater(Manifest.Fetch(), dir, false).Run();
+        return dir;
+    }
     public static string Temp()
     {
         string d = Path.Combine(Path.GetTempPath(), "evretia-" + Guid.NewGuid().ToString("N").Substring(0, 8));

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -12,16 +11,6 @@ public class UpdateTests
     readonly Stub stub;
     public UpdateTests(Stub stub) { this.stub = stub; }
 
-    static void PointCdn(string url)
-    {
-        typeof(Cfg).GetField("Cdn", BindingFlags.Static | BindingFlags.Public).SetValue(null, url + "/");
-    }
-    static string Installed()
-    {
-        string dir = Stub.Temp();
-        new Updater(Manifest.Fetch(), dir, false).Run();
-        return dir;
-    }
 
     [Fact]
     public void FetchParsesWhatTheCdnSigns()
@@ -49,17 +38,17 @@ public class UpdateTests
             var s = stub.StartServer(c.Item1, c.Item2);
             try
             {
-                PointCdn(s.Url);
+                Stub.Set("Cdn", s.Url + "/");
                 Assert.Equal(c.Item3, Assert.ThrowsAny<Exception>(() => Manifest.Fetch()).Message);
             }
-            finally { s.Process.Kill(); PointCdn(cdn.TrimEnd('/')); }
+            finally { s.Process.Kill(); Stub.Set("Cdn", cdn); }
         }
     }
 
     [Fact]
     public void OnlyTheChangedChunkIsFetchedAndKeepFilesStay()
     {
-        string dir = Installed();
+        string dir = Stub.Installed();
         using (var s = new FileStream(Path.Combine(dir, "Data/a.pak"), FileMode.Open)) { s.Position = 70000; s.WriteByte(7); }
         File.WriteAllText(Path.Combine(dir, "PatchSystem.ini"), "mine");
         Manifest m = Manifest.Fetch();
@@ -96,7 +85,7 @@ public class UpdateTests
     [Fact]
     public void FileStateTrustsOnlyAWholeMatchingRow()
     {
-        string dir = Installed(), pak = Path.Combine(dir, "Data/a.pak"), tsv = Path.Combine(dir, ".evretia/files.tsv");
+        string dir = Stub.Installed(), pak = Path.Combine(dir, "Data/a.pak"), tsv = Path.Combine(dir, ".evretia/files.tsv");
         MFile f = Manifest.Fetch().Files[1];
         Assert.True(new FileState(dir).Ok(f, new FileInfo(pak)));
         Assert.False(new FileState(dir).Ok(new MFile { Path = f.Path, Size = f.Size, Sig = "other" }, new FileInfo(pak)));
