@@ -43,10 +43,7 @@ public class Stub : IDisposable
     /// <summary>Another stub server; more arguments override the usual ones.</summary>
     public (Process Process, string Url, string PubX, string PubY) StartServer(string game, params string[] more)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = FreePort();
         var psi = new ProcessStartInfo("dotnet", string.Join(" ", new[] { Path.Combine(Root, "stubs/server/bin/Release/net10.0/Server.dll"),
             "--port", port.ToString(), "--game", game, "--data", Path.Combine(Root, "stubs"), "--chunk", "65536", "--delay", "50",
             "--keep", "PatchSystem.ini,Config/Version.ini", "--key", Published + ".key", "--game-port", "27999" }) + " " + string.Join(" ", more))
@@ -64,6 +61,15 @@ public class Stub : IDisposable
         p.BeginOutputReadLine();
         Assert.True(up.WaitOne(30000), "the stub server did not start");
         return (p, "http://127.0.0.1:" + port, x, y);
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public void Dispose() { try { Server.Kill(); } catch { } }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -25,12 +27,34 @@ public class UpdateTests
     }
 
     [Fact]
-    public void FetchRefusesAForeignSignatureAnUnknownFormatAndAnUnsafePath()
+    public void FetchRefusesATamperedBodyAnUnknownFormatAndAnUnsafePath()
     {
         string cdn = Cfg.Cdn, unsafeGame = Stub.Temp();
+        // A CDN in the middle that changes the manifest's version but keeps its signature.
+        var http = new HttpListener();
+        string middle = "http://127.0.0.1:" + Stub.FreePort();
+        http.Prefixes.Add(middle + "/");
+        http.Start();
+        new Thread(() => {
+            while (http.IsListening)
+            {
+                var ctx = http.GetContext();
+                byte[] b = Net.Bytes(cdn + ctx.Request.Url.PathAndQuery.TrimStart('/'), 30000);
+                if (ctx.Request.Url.AbsolutePath.EndsWith(".json")) b = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("\"1.0.0\"", "\"1.0.1\""));
+                ctx.Response.OutputStream.Write(b, 0, b.Length);
+                ctx.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+        Stub.Set("Cdn", middle + "/");
+        try
+        {
+            Assert.Equal(L.S("Güncelleme listesinin imzası geçersiz; güvenlik için durduruldu.", "The update list's signature is invalid; stopped for safety."),
+                Assert.ThrowsAny<Exception>(() => Manifest.Fetch()).Message);
+        }
+        finally { Stub.Set("Cdn", cdn); http.Stop(); }
+
         Stub.Write(unsafeGame, "a..b", new byte[] { 1 });
         var cases = new[] {
-            Tuple.Create(stub.Published, new[] { "--key", Stub.Temp() + ".key" }, L.S("Güncelleme listesinin imzası geçersiz; güvenlik için durduruldu.", "The update list's signature is invalid; stopped for safety.")),
             Tuple.Create(stub.Published, new[] { "--format", "2" }, L.S("Bu launcher sürümü eski; siteden yenisini indir.", "This launcher is outdated; download the new one from the website.")),
             Tuple.Create(unsafeGame, new string[0], L.S("Geçersiz dosya yolu: ", "Invalid file path: ") + "a..b") };
         foreach (var c in cases)
