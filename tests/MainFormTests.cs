@@ -118,7 +118,7 @@ public class MainFormTests
             Assert.True(Stub.Get<Panel>(f, "loginPanel").Visible);
             Session.Load();
             Assert.Null(Session.Token);
-            Assert.True(Stub.Until(() => stub.Log.Contains("POST /v1/launcher/logout -> 200")));
+            Assert.True(Stub.Until(() => { lock (stub.Log) return stub.Log.Contains("POST /v1/launcher/logout -> 200"); }));
         }
     }
 
@@ -144,7 +144,8 @@ public class MainFormTests
             Assert.True(Stub.Until(() => State(f) == "Playing"));
             Assert.True(Stub.Until(() => State(f) == "Ready"));
         }
-        string ticket = stub.Log.Last(l => l.StartsWith("ticket ")).Split(' ')[1];
+        string ticket;
+        lock (stub.Log) ticket = stub.Log.Last(l => l.StartsWith("ticket ")).Split(' ')[1];
         string log = File.ReadAllText(Path.Combine(dir, "game.log"));
         Assert.Contains("args: +Server_IP 127.0.0.1 +Server_Port 27999 +AuthKey 1", log);
         Assert.Contains("AuthCookie: " + ticket, log);

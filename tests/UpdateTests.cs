@@ -95,7 +95,8 @@ public class UpdateTests
         var u = new Updater(m, dir, false);
         var t = new Thread(u.Run);
         t.Start();
-        Assert.True(Stub.Until(() => Interlocked.Read(ref u.Done) > 0));
+        // No window here: a spin, not Stub.Until, whose message pumping could let the whole run finish first.
+        Assert.True(SpinWait.SpinUntil(() => Interlocked.Read(ref u.Done) > 0, 20000));
         u.Cancel = true;
         t.Join();
         Assert.True(u.Done < u.Total);
