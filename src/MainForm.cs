@@ -208,7 +208,7 @@ internal class MainForm : Form {
                 // also marks the server offline.
                 serverOnline = x.ContainsKey("online") && (bool)x["online"];
                 players = (int)Json.L(x, "players");
-            } catch { serverOnline = false; }
+            } catch { serverOnline = false; players = 0; }
             // Haberler — bozuk/yanıtsız olursa sessizce geçilir.
             try {
                 object[] raw = Net.GetAny("/v1/news?lang=" + L.Code) as object[];
@@ -529,7 +529,7 @@ internal class MainForm : Form {
             // around the first word.
             TextRenderer.DrawText(g, "HOUNDS", tf, new Point(Theme.S(48) + wPlay - Theme.S(6), Theme.S(10)), Theme.Red2);
         }
-        TextRenderer.DrawText(g, "launcher 1.0.6", Theme.Body(8f), new Point(Theme.S(170), Theme.S(16)), Theme.Muted);
+        using (Font v = Theme.Body(8f)) TextRenderer.DrawText(g, "launcher 1.0.6", v, new Point(Theme.S(170), Theme.S(16)), Theme.Muted);
 
         // Alt başlık/başlık
         using (Font k = Theme.Body(8.5f, FontStyle.Bold)) TextRenderer.DrawText(g, L.S("—  HOUNDS: THE LAST HOPE · TOPLULUK SUNUCUSU", "—  HOUNDS: THE LAST HOPE · COMMUNITY SERVER"), k, new Point(Theme.S(28), Theme.S(78)), Theme.Amber);
@@ -546,7 +546,7 @@ internal class MainForm : Form {
         using (SolidBrush pb = new SolidBrush(Color.FromArgb(170, 9, 11, 15))) g.FillRectangle(pb, pill);
         using (Pen pe = new Pen(Theme.Line)) g.DrawRectangle(pe, pill);
         using (SolidBrush dotB = new SolidBrush(serverOnline ? Theme.Green : Theme.Red)) g.FillEllipse(dotB, pill.X + Theme.S(10), pill.Y + Theme.S(10), Theme.S(8), Theme.S(8));
-        TextRenderer.DrawText(g, sv, Theme.Body(9f), new Point(pill.X + Theme.S(24), pill.Y + Theme.S(5)), Theme.Text);
+        using (Font pf = Theme.Body(9f)) TextRenderer.DrawText(g, sv, pf, new Point(pill.X + Theme.S(24), pill.Y + Theme.S(5)), Theme.Text);
 
         // Haberler. Tıklanabilir: sitede açılır.
         newsLinks.Clear();
@@ -565,8 +565,8 @@ internal class MainForm : Form {
             // published_at is Unix seconds in UTC, shown in local time. The invariant culture
             // keeps the English month names fixed.
             if (t > 0) { DateTime when = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(t).ToLocalTime(); date = when.ToString(L.En ? "MMM d, yyyy" : "dd.MM.yyyy", CultureInfo.InvariantCulture); }
-            TextRenderer.DrawText(g, date, Theme.Body(8f, FontStyle.Bold), new Point(nr.X + Theme.S(12), nr.Y + Theme.S(4)), Theme.Amber);
-            TextRenderer.DrawText(g, Json.S(n, "title") ?? "", Theme.Body(10f, FontStyle.Bold), new Rectangle(nr.X + Theme.S(12), nr.Y + Theme.S(18), nr.Width - Theme.S(24), Theme.S(22)), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            using (Font df = Theme.Body(8f, FontStyle.Bold)) TextRenderer.DrawText(g, date, df, new Point(nr.X + Theme.S(12), nr.Y + Theme.S(4)), Theme.Amber);
+            using (Font nf = Theme.Body(10f, FontStyle.Bold)) TextRenderer.DrawText(g, Json.S(n, "title") ?? "", nf, new Rectangle(nr.X + Theme.S(12), nr.Y + Theme.S(18), nr.Width - Theme.S(24), Theme.S(22)), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             string slug = Json.S(n, "slug");
             // The slug is escaped before it is put into the query string.
             if (!string.IsNullOrEmpty(slug)) newsLinks.Add(new KeyValuePair<Rectangle, string>(nr, "https://game-portal.example/" + L.Code + "/news/post?s=" + Uri.EscapeDataString(slug)));
@@ -596,8 +596,10 @@ internal class MainForm : Form {
             using (LinearGradientBrush fg = new LinearGradientBrush(track, Theme.Red2, Theme.Amber, LinearGradientMode.Horizontal)) g.FillRectangle(fg, fr);
             if (state == St.Working) using (SolidBrush cyl = new SolidBrush(Color.FromArgb(120, 255, 210, 150))) g.FillRectangle(cyl, fr.Right - Theme.S(3), fr.Y, Theme.S(3), fr.Height);
         }
-        TextRenderer.DrawText(g, detailText, Theme.Body(9f), new Rectangle(bx, Theme.S(548), Theme.S(470), Theme.S(20)), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-        TextRenderer.DrawText(g, detailRight, Theme.Body(9f), new Rectangle(bxr - Theme.S(200), Theme.S(548), Theme.S(200), Theme.S(20)), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.Right);
+        using (Font sf = Theme.Body(9f)) {
+            TextRenderer.DrawText(g, detailText, sf, new Rectangle(bx, Theme.S(548), Theme.S(470), Theme.S(20)), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(g, detailRight, sf, new Rectangle(bxr - Theme.S(200), Theme.S(548), Theme.S(200), Theme.S(20)), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.Right);
+        }
 
         using (Pen win = new Pen(Theme.Line)) g.DrawRectangle(win, 0, 0, Width - 1, Height - 1);
     }
